@@ -1,0 +1,10 @@
+namespace InvoiceRenderer.Models;
+
+/// <summary>
+/// Correction comes only from RodzajFaktury "KOR".
+/// </summary>
+public enum InvoiceType
+{
+    Standard,
+    Correction
+}

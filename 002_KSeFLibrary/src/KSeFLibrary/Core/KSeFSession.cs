@@ -1,0 +1,45 @@
+using KSeF.Client.Core.Models.Sessions;
+using KSeF.Client.Core.Models.Sessions.OnlineSession;
+using System;
+
+namespace KSeFLibrary.Core
+{
+    /// <summary>
+    /// A KSeF online session: its reference number, expiry and the encryption data used for the
+    /// invoices sent within it.
+    /// </summary>
+    public class KSeFSession
+    {
+        public string ReferenceNumber { get; init; }
+        public DateTimeOffset? ValidUntil { get; init; }
+        public EncryptionData Encryption { get; init; }
+        public int SequentialNumber { get; set; } = 0;
+
+        public KSeFSession() { }
+        public KSeFSession(string referenceNumber, DateTimeOffset validUntil, EncryptionData encryption)
+        {
+            ReferenceNumber = referenceNumber;
+            ValidUntil = validUntil;
+            Encryption = encryption;
+        }
+        public KSeFSession(OpenOnlineSessionResponse session, EncryptionData encryption)
+        {
+            ReferenceNumber = session.ReferenceNumber;
+            ValidUntil = session.ValidUntil;
+            Encryption = encryption;
+        }
+        /// <summary>
+        /// Current wall-clock time in Central European time, compared against ValidUntil.
+        /// </summary>
+        private DateTime _currentDate => TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time"));
+        /// <summary>
+        /// A session counts as valid only with a reference number and more than ten seconds left
+        /// before ValidUntil; a null ValidUntil is never valid.
+        /// </summary>
+        public bool IsValid()
+        {
+            return ReferenceNumber is not null &&
+                   ValidUntil > _currentDate.AddSeconds(10);
+        }
+    }
+}

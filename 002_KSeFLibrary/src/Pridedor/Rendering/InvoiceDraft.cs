@@ -1,0 +1,9 @@
+namespace Pridedor.Rendering
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    internal class InvoiceDraft
+    {
+    }
+}
