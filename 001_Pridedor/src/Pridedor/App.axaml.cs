@@ -9,7 +9,6 @@ using Avalonia.Styling;
 using Avalonia.Threading;
 using Pridedor.Models;
 using Pridedor.Services;
-using Pridedor.Services.KsefClientWrapper;
 using Pridedor.ViewModels;
 using Pridedor.Views;
 using KSeF.Client.Core.Models.Authorization;
@@ -19,7 +18,7 @@ using Serilog;
 
 namespace Pridedor;
 
-public class App : Application
+public partial class App : Application
 {
     public IServiceProvider Services { get; private set; } = null!;
 

@@ -1,4 +1,4 @@
-using Pridedor.Rendering.Models;
+using InvoiceModel = Pridedor.Rendering.Models.InvoiceModel;
 
 namespace Pridedor.Models;
 

@@ -1,5 +1,5 @@
 using LiteDB;
-using Pridedor.Rendering.Models;
+using InvoiceModel = Pridedor.Rendering.Models.InvoiceModel;
 
 namespace Pridedor.Models;
 
@@ -16,9 +16,9 @@ public class WarehouseItem
     public string Description { get; set; } = string.Empty;
     public decimal Price { get; set; }
     public InvoiceModel.PriceCalculation PriceBase { get; set; } = InvoiceModel.PriceCalculation.Net;
-    public InvoiceModel.VatRateType VatRateType { get; set; } = InvoiceModel.VatRateType.Rated;
+    public InvoiceModel.VatRateType VatRateType { get; set; } = InvoiceModel.VatRateType.Numeric;
     /// <summary>
-    /// Defaults to 23 to match the default Rated type; null is allowed for the non-rated types.
+    /// Defaults to 23 to match the default Numeric type; null is allowed for the non-rated types.
     /// </summary>
     public int? VatRate { get; set; } = 23;
     public DateTime CreatedAtUtc { get; set; }

@@ -13,7 +13,6 @@ using Avalonia.Controls.ApplicationLifetimes;
 using KSeF.Client.Core.Interfaces.Clients;
 using KSeF.Client.Core.Models.Invoices;
 using KSeF.Client.Core.Models.Sessions;
-using Pridedor.Data;
 using Pridedor.Models;
 using LiteDB;
 using Microsoft.Extensions.Logging;
@@ -362,8 +361,8 @@ public class KsefService(
             var xml = await GetInvoiceXml(invoice.KsefNumber);
 
             items.Add(new SaveItem(
-                suggestedFileName: $"faktura_{invoice.KsefNumber}",
-                documentContent: xml
+                FileName: $"faktura_{invoice.KsefNumber}",
+                Data: xml
             ));
         }
 

@@ -25,20 +25,20 @@ public class MockInvoiceSendService : IInvoiceSendService
     IProgress<InvoiceSendStatus>? progress = null, CancellationToken cancellationToken = default
     )
     {
-        progress?.Report(InvoiceSendStatus.Preparing);
+        progress?.Report(InvoiceSendStatus.Sending);
 
         Console.WriteLine("Sending invoice");
         await Task.Delay(SendingDuration, cancellationToken);
-        progress?.Report(InvoiceSendStatus.Processing);
+        progress?.Report(InvoiceSendStatus.PendingStatus);
 
         Console.WriteLine("Processing");
         await Task.Delay(ProcessingDuration, cancellationToken);
 
-        // Failure is decided only after both delays, so progress still passes through Preparing
-        // and Processing first.
+        // Failure is decided only after both delays, so progress still passes through Sending
+        // and PendingStatus first.
         if (SimulateFailure)
         {
-            progress?.Report(InvoiceSendStatus.Failed);
+            progress?.Report(InvoiceSendStatus.Rejected);
             return InvoiceSendResult.Failure("KSeF odrzucił fakturę (symulacja błędu).");
         }
 

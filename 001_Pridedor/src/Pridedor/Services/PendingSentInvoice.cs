@@ -105,8 +105,8 @@ public class KsefQueryService
                     null or
                     StatusProcessing or
                     StatusProcessingInProgress => null,  // nadal przetwarzane
-                    _ => new(KSeFLibrary.Core.Invoices.Models.InvoiceSendStatus.Failed,
-                               submission, ErrorDetail: result.Status!.Description)
+                    _ => new(KSeFLibrary.Core.Invoices.Models.InvoiceSendStatus.Rejected,
+                               submission, Message: result.Status!.Description)
                 };
 
                 if (progress is not null)

@@ -73,9 +73,9 @@ public class SentInvoiceStore : IDisposable
 
         switch (progress.Status)
         {
-            case InvoiceSendStatus.Uploading:
-            case InvoiceSendStatus.WaitingForBatchSession:
-            case InvoiceSendStatus.WaitingForProcessing:
+            case InvoiceSendStatus.Sent:
+            case InvoiceSendStatus.PendingStatus:
+            case InvoiceSendStatus.PendingStatusFailed:
                 record.State = SentInvoiceState.Processing;
                 record.Message = progress.Message;
                 break;

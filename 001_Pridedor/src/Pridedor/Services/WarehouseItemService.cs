@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Pridedor.Models;
-using Pridedor.Rendering.Models;
+using InvoiceModel = Pridedor.Rendering.Models.InvoiceModel;
 using LiteDB;
 
 namespace Pridedor.Services;
@@ -228,10 +228,10 @@ public sealed class WarehouseItemService : IDisposable
     {
         return item.VatRateType switch
         {
-            InvoiceModel.VatRateType.Normal => item.VatRate is 22 or 23 or 3 or 5 or 4 or 8 or 7,
-            InvoiceModel.VatRateType.Zw or InvoiceModel.VatRateType.NP or InvoiceModel.VatRateType.Oo or
-                InvoiceModel.VatRateType.RrMarza or InvoiceModel.VatRateType.OSS or
-                InvoiceModel.VatRateType.MechanizmPodzielonejPlatnosci or InvoiceModel.VatRateType.ReverseCharge =>
+            InvoiceModel.VatRateType.Numeric => item.VatRate is 22 or 23 or 3 or 5 or 4 or 8 or 7,
+            InvoiceModel.VatRateType.Zwolniona or InvoiceModel.VatRateType.NiePodlegaI or InvoiceModel.VatRateType.Odwrotne or
+                InvoiceModel.VatRateType.ZeroKr or InvoiceModel.VatRateType.ZeroWdt or
+                InvoiceModel.VatRateType.ZeroEx or InvoiceModel.VatRateType.NiePodlegaII =>
                 item.VatRate == null,
             _ => false
         };

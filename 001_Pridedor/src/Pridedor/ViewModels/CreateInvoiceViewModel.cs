@@ -16,6 +16,7 @@ using Pridedor.Rendering.Models.InvoiceModel;
 using Pridedor.Services;
 using Pridedor.ViewModels.InvoiceCreation;
 using KSeFLibrary.Core.Invoices.Models;
+using InvoiceModel = KSeFLibrary.Core.Invoices.Models.InvoiceModel;
 
 namespace Pridedor.ViewModels;
 
@@ -221,7 +222,7 @@ public partial class CreateInvoiceViewModel : ObservableValidator
         }
     }
 
-    public bool IsCustomDueDate => SelectedPaymentTerm.Kind == InvoiceModel.PaymentTermKind.Custom;
+    public bool IsCustomDueDate => SelectedPaymentTerm.Kind == InvoiceModel.PaymentTermKind.CustomDate;
 
     public bool IsForeignCurrency => Currency != "PLN";
 
@@ -392,7 +393,7 @@ public partial class CreateInvoiceViewModel : ObservableValidator
         // If no term matches the saved kind and day count, falls back to the Custom term so the
         // saved due date is restored as entered rather than recomputed.
         SelectedPaymentTerm = PaymentTerms.FirstOrDefault(term => term.Kind == draft.PaymentTermKind && term.Days == draft.PaymentTermDays)
-                              ?? PaymentTerms.First(term => term.Kind == InvoiceModel.PaymentTermKind.Custom);
+                              ?? PaymentTerms.First(term => term.Kind == InvoiceModel.PaymentTermKind.CustomDate);
         IssueDate = ToLocalDate(draft.IssueDate);
         SaleDate = ToLocalDate(draft.SaleDate);
         // With a custom term the saved due date is kept; any other term derives the due date from
@@ -808,7 +809,7 @@ public partial class CreateInvoiceViewModel : ObservableValidator
         var body = new InvoiceBody
         {
             Currency = Currency,
-            Type = InvoiceType.VAT,
+            Type = InvoiceType.Standard,
             IssueDate = IssueDate.Date,
             Number = InvoiceNumber.Trim(),
             SaleDate = SaleDate.Date,
@@ -939,8 +940,8 @@ public partial class CreateInvoiceViewModel : ObservableValidator
         // gives the 17th. Pay-now gives today. Any other kind keeps the current due date.
         DueDate = SelectedPaymentTerm.Kind switch
         {
-            InvoiceModel.PaymentTermKind.Days => IssueDate.AddDays(SelectedPaymentTerm.Days.GetValueOrDefault()),
-            InvoiceModel.PaymentTermKind.PayNow => new DateTimeOffset(DateTime.Today),
+            InvoiceModel.PaymentTermKind.DaysAfterIssue => IssueDate.AddDays(SelectedPaymentTerm.Days.GetValueOrDefault()),
+            InvoiceModel.PaymentTermKind.Today => new DateTimeOffset(DateTime.Today),
             _ => DueDate
         };
     }
@@ -1012,7 +1013,7 @@ public partial class CreateInvoiceViewModel : ObservableValidator
     /// </summary>
     partial void OnIssueDateChanged(DateTimeOffset value)
     {
-        if (SelectedPaymentTerm.Kind == InvoiceModel.PaymentTermKind.Days)
+        if (SelectedPaymentTerm.Kind == InvoiceModel.PaymentTermKind.DaysAfterIssue)
         {
             UpdateDueDateFromPaymentTerm();
         }

@@ -29,7 +29,7 @@ public sealed record VatRateOption(
     /// Returns null when nothing in All matches, for example a rate of 7.
     /// </summary>
     public static VatRateOption Find(VatRateType type, int? rate) =>
-        All.FirstOrDefault(option => option.Type == type && (type != VatRateType.Rate || option.Rate == rate));
+        All.FirstOrDefault(option => option.Type == type && (type != VatRateType.Numeric || option.Rate == rate));
 
     public static VatRateOption From(VatRate vatRate) =>
         Find(vatRate.Type, vatRate.Rate);
@@ -48,16 +48,16 @@ public sealed record VatRateOption(
     /// </summary>
     public static IReadOnlyList<VatRateOption> All { get; } =
     [
-        new("23", VatRateType.Rate, 23),
-        new("8", VatRateType.Rate, 8),
-        new("5", VatRateType.Rate, 5),
-        new("0 KR", VatRateType.ZeroDomestic),
-        new("0 WDT", VatRateType.ZeroIntraCommunity),
-        new("0 EX", VatRateType.ZeroExport),
-        new("zw", VatRateType.Exempt),
-        new("oo", VatRateType.ReverseCharge),
-        new("np I", VatRateType.NotSubjectI),
-        new("np II", VatRateType.NotSubjectII)
+        new("23", VatRateType.Numeric, 23),
+        new("8", VatRateType.Numeric, 8),
+        new("5", VatRateType.Numeric, 5),
+        new("0 KR", VatRateType.ZeroKr),
+        new("0 WDT", VatRateType.ZeroWdt),
+        new("0 EX", VatRateType.ZeroEx),
+        new("zw", VatRateType.Zwolniona),
+        new("oo", VatRateType.Odwrotne),
+        new("np I", VatRateType.NiePodlegaI),
+        new("np II", VatRateType.NiePodlegaII)
     ];
 }
 public partial class SellerDataViewModel : ObservableObject

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using Pridedor.Rendering.Models;
+using InvoiceModel = Pridedor.Rendering.Models.InvoiceModel;
 using Pridedor.Models;
 using Pridedor.Services;
 

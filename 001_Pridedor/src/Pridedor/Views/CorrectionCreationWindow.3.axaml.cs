@@ -25,18 +25,17 @@ public partial class CorrectionCreationWindow : Window
         Resources["LineVatRateEditorTemplate"] = new FuncDataTemplate<object>((_, _) => CreateComboEditor("VatRateOptions", "SelectedVatRate", 95));
     }
 
-    /// <summary>
-    /// Brushes are created once and stay owned by this window's resources.
-    /// </summary>
-    private SolidColorBrush CreateThemeBrush(string colorKey)
-    {
-        var brush = new SolidColorBrush();
-        // Binding to the resource observable keeps the brush's colour in step with the theme: when
-        // the colour resource changes, such as on a theme switch, the brush updates without being
-        // recreated.
-        brush.Bind(SolidColorBrush.ColorProperty, this.GetResourceObservable(colorKey));
-        return brush;
-    }
+    // The layout is built in code (BuildLayout), which also registers DimOverlay by name.
+    private void InitializeComponent() => BuildLayout();
+
+    private Border DimOverlay => this.FindControl<Border>("DimOverlay")!;
+
+    private static Control BuildNameCell() => CreateTextEditor("Name");
+    private static Control BuildQuantityCell() => CreateQuantityEditor();
+    private static Control BuildUnitCell() => CreateTextEditor("Unit");
+    private static Control BuildUnitPriceCell() => CreateUnitPriceEditor();
+    private static Control BuildGtuCell() => CreateComboEditor("GtuOptions", "GtuCode", 105);
+    private static Control BuildVatRateCell() => CreateComboEditor("VatRateOptions", "SelectedVatRate", 95);
 
     private static TextBox CreateTextEditor(string path)
     {

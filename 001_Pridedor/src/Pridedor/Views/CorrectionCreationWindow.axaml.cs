@@ -68,7 +68,7 @@ public partial class CorrectionCreationWindow : Window
             services.GetRequiredService<CredentialService>(),
             services.GetRequiredService<SentInvoiceStore>(),
             services.GetRequiredService<InvoiceInfoService>(),
-            correction, isCorrection: true);
+            correction, canGoBackToEdit: true);
 
         var window = new SendInvoiceWindow(sendViewModel)
         {

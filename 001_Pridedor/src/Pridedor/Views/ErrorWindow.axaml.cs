@@ -1,17 +1,11 @@
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 
 namespace Pridedor.Views;
 
-public class ErrorWindow
+public partial class ErrorWindow
 : Window
 {
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
-    internal TextBlock MessageTextBlock;
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
-    internal TextBlock ErrorInfoTextBlock;
     public ErrorWindow()
     {
         InitializeComponent();
@@ -31,18 +25,4 @@ public class ErrorWindow
     {
         this.Close();
     }
-
-#pragma warning disable CA1822
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        MessageTextBlock = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBlock>("MessageTextBlock");
-        ErrorInfoTextBlock = this.FindNameScope()?.Find<global::Avalonia.Controls.TextBlock>("ErrorInfoTextBlock");
-    }
-#pragma warning restore CA1822
 }

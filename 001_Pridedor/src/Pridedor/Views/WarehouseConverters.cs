@@ -38,15 +38,15 @@ public sealed class WarehouseVatRateConverter : IValueConverter
         if (value is not WarehouseItem item) return string.Empty;
         return item.VatRateType switch
         {
-            VatRateType.Rate => $"{item.VatRate?.ToString("0.##", culture) ?? "0"}%",
-            VatRateType.Exempt => "zw",
-            VatRateType.OutsideVAT => "oo",
-            VatRateType.ReverseCharge => "np",
-            VatRateType.NotSubjectI => "np I",
-            VatRateType.NotSubjectII => "np II",
-            VatRateType.Rate0KR => "0 KR",
-            VatRateType.Rate0WDT => "0 WDT",
-            VatRateType.Rate0EX => "0 EX",
+            VatRateType.Numeric => $"{item.VatRate?.ToString("0.##", culture) ?? "0"}%",
+            VatRateType.Zwolniona => "zw",
+            VatRateType.Odwrotne => "oo",
+            VatRateType.NiePodlega => "np",
+            VatRateType.NiePodlegaI => "np I",
+            VatRateType.NiePodlegaII => "np II",
+            VatRateType.ZeroKr => "0 KR",
+            VatRateType.ZeroWdt => "0 WDT",
+            VatRateType.ZeroEx => "0 EX",
             _ => "?"
         };
     }

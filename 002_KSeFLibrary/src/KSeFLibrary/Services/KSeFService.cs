@@ -73,7 +73,7 @@ public class KSeFService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.SendingFailed, Error: ex.Message));
+            progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.SendingFailed, Message: ex.Message));
             throw;
         }
 
@@ -125,7 +125,7 @@ public class KSeFService
                 }
                 catch (Exception ex) when (ex is not OperationCanceledException)
                 {
-                    progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.PendingStatusFailed, submission, Error: ex.Message));
+                    progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.PendingStatusFailed, submission, Message: ex.Message));
                     throw;
                 }
 
@@ -138,7 +138,7 @@ public class KSeFService
                 // result is a failure even though KSeF may still accept it.
                 if (IsProcessing(result?.Status))
                 {
-                    progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.PendingStatusFailed, submission, Error: result?.Status?.Description));
+                    progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.PendingStatusFailed, submission, Message: result?.Status?.Description));
                     // Without any status, the processing code 100 is reported together with a
                     // fixed message.
                     return result?.Status is not null ? InvoiceResultStatus.Failure(result.Status) : InvoiceResultStatus.Failure(StatusProcessing, "Faktura jest nadal przetwarzana przez KSeF.");
@@ -156,11 +156,11 @@ public class KSeFService
                         result.Status.Details = [];
                     }
 
-                    progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.Rejected, submission, Error: result.Status.Description));
+                    progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.Rejected, submission, Message: result.Status.Description));
 
                     return InvoiceResultStatus.Failure(result.Status);
                 }
-                progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.Rejected, submission, Error: "Unknown ksef api error"));
+                progress?.Report(new InvoiceSendProgress(InvoiceSendStatus.Rejected, submission, Message: "Unknown ksef api error"));
 
                 // Code 1 marks the case with no invoice status at all.
                 return InvoiceResultStatus.Failure(1, "Unknown ksef api error");

@@ -1,8 +1,6 @@
 using System.Xml.Linq;
-using Pridedor.Invoices.Parsing;
 using Pridedor.Rendering.Models;
 using Pridedor.Rendering.Models.InvoiceModel;
-using Pridedor.Rendering.Models.InvoiceModel.BillingDetails;
 
 namespace Pridedor.Invoices;
 
@@ -93,7 +91,7 @@ public sealed class CorrectionInvoice
     internal static (decimal Net, decimal Vat) Amounts(InvoiceLine line, decimal value)
     {
         // Non-percentage rate types and a missing rate contribute no VAT.
-        var rate = line.VatRate.Type == VatRateSwitch.PERCENT
+        var rate = line.VatRate.Type == VatRateType.Numeric
             ? (line.VatRate.Rate ?? 0) / 100m
             : 0m;
         if (line.PriceBase == PriceCalculation.Gross)

@@ -1,6 +1,6 @@
 using System.Globalization;
 using System.Xml.Linq;
-using Pridedor.Rendering.Models;
+using InvoiceModel = Pridedor.Rendering.Models.InvoiceModel;
 
 namespace Pridedor.Invoices;
 

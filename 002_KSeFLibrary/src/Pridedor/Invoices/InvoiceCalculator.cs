@@ -15,9 +15,9 @@ public sealed class InvoiceCalculator
     {
         ArgumentNullException.ThrowIfNull(line);
 
-        // Only Normal rates add VAT; every other rate type, and a Normal rate with no value, is
+        // Only Numeric rates add VAT; every other rate type, and a Numeric rate with no value, is
         // treated as 0%.
-        var vatFactor = line.VatRate.Type == VatRateType.Normal
+        var vatFactor = line.VatRate.Type == VatRateType.Numeric
             ? (line.VatRate.Rate ?? 0m) / 100m
             : 0m;
 
@@ -44,11 +44,11 @@ public sealed class InvoiceCalculator
         var totalGross = totalNet + vatAmount;
 
         return new InvoiceLineAmounts(
-            UnitPriceNet: unitPriceNet,
-            UnitPriceGross: unitPriceGross,
-            TotalNet: totalNet,
-            VatAmount: vatAmount,
-            TotalGross: totalGross);
+            UnitNetPrice: unitPriceNet,
+            UnitGrossPrice: unitPriceGross,
+            NetValue: totalNet,
+            VatValue: vatAmount,
+            GrossValue: totalGross);
     }
 
     private static InvoiceLineAmounts CalculateFromGross(InvoiceLine line, decimal vatFactor)
@@ -67,11 +67,11 @@ public sealed class InvoiceCalculator
         var totalNet = totalGross - vatAmount;
 
         return new InvoiceLineAmounts(
-            UnitPriceNet: unitPriceNet,
-            UnitPriceGross: unitPriceGross,
-            TotalNet: totalNet,
-            VatAmount: vatAmount,
-            TotalGross: totalGross);
+            UnitNetPrice: unitPriceNet,
+            UnitGrossPrice: unitPriceGross,
+            NetValue: totalNet,
+            VatValue: vatAmount,
+            GrossValue: totalGross);
     }
 
     private static decimal RoundMoney(decimal value)

@@ -5,7 +5,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Pridedor.Invoices;
 using Pridedor.Models;
-using Pridedor.Rendering.Models;
+using InvoiceModel = Pridedor.Rendering.Models.InvoiceModel;
 
 namespace Pridedor.ViewModels.InvoiceCreation;
 

@@ -8,8 +8,6 @@ using KSeFLibrary.Core;
 using KSeFLibrary.Core.Invoices.Models;
 using Pridedor.Models;
 using Pridedor.Services;
-using Pridedor.Rendering.Pdf;
-using Pridedor.State;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -266,7 +264,7 @@ public partial class SendInvoiceViewModel : ObservableObject
                 abort = await _dialogService.ShowConfirmationAsync(
                     "Przerwać wysyłanie?",
                     "Jeżeli faktura została dostarczona do KSeF, w przypadku jej odrzucenia nie będzie możliwośći pobrania powodu.",
-                    yesText: "Przerwij");
+                    confirmText: "Przerwij");
             }
             finally
             {
