@@ -12,11 +12,7 @@ public class StartTests
     [Fact]
     public void ServiceRegistrationResolvesWhatTheStartUses()
     {
-        var config = new ConfigurationBuilder().AddInMemoryCollection().Build();
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(config);
-        services.AddApplicationServices(config);
-        using var provider = services.BuildServiceProvider();
+        using var provider = LocalServer.Services();
 
         Assert.NotNull(provider.GetRequiredService<FileService>());
         Assert.NotNull(provider.GetRequiredService<ConfigService>());

@@ -53,6 +53,7 @@ public partial class App : Application
             var config = new ConfigurationBuilder()
                 .SetBasePath(configFilesPath)
                 .AddJsonFile("appsettings.json", optional: false, reloadOnChange: true)
+                .AddEnvironmentVariables()
                 .Build();
 
             var services = new ServiceCollection();

@@ -112,7 +112,8 @@ sealed class Program
         {
             // .NET 7+: true native executable path (handles single-file/apphost)
             var processPath = typeof(Environment).GetProperty("ProcessPath")?.GetValue(null) as string;
-            if (!string.IsNullOrEmpty(processPath))
+            // Under "dotnet Pridedor.dll" or a test host the process is the dotnet host, not the program.
+            if (!string.IsNullOrEmpty(processPath) && Path.GetFileNameWithoutExtension(processPath) != "dotnet")
                 return Path.GetFullPath(processPath);
         }
         catch { }

@@ -466,15 +466,16 @@ public static class Fa3Parser
 
 
     /// <summary>
-    /// Sums direct children whose local name starts with the prefix, e.g. P_13_1 and P_13_2; a
-    /// prefix match would also take any other name beginning the same way.
+    /// Sums direct children whose local name starts with the prefix, e.g. P_13_1 and P_13_2; the
+    /// amounts converted to PLN (P_14_1W and the like) are left out.
     /// </summary>
     private static decimal ReadDecimalSum(XElement parent, string elementPrefix)
     {
         return parent.Elements()
             .Where(e =>
                 e.Name.Namespace == Ns &&
-                e.Name.LocalName.StartsWith(elementPrefix))
+                e.Name.LocalName.StartsWith(elementPrefix) &&
+                !e.Name.LocalName.EndsWith('W'))
             .Select(e =>
                 decimal.TryParse(
                     e.Value,

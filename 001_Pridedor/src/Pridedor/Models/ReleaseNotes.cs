@@ -41,8 +41,7 @@ public class ReleaseNotesParser
     {
         try
         {
-            // Relative path, so it resolves against the current working directory.
-            string json = await File.ReadAllTextAsync("Resources/releaseNotes.json");
+            string json = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "Resources", "releaseNotes.json"));
             var releaseNotes = JsonSerializer.Deserialize<List<ReleaseNote>>(json, new JsonSerializerOptions
             {
                 PropertyNameCaseInsensitive = true

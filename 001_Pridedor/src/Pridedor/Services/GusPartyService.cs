@@ -41,7 +41,7 @@ public sealed class GusPartyService
     /// <param name="httpClient">HTTP client instance.</param>
     /// <param name="endpoint">GUS BIR endpoint. When <c>null</c>, the production endpoint is used.</param>
     /// <param name="apiKeyEndpoint">API key endpoint. When <c>null</c>, the default API key location is used.</param>
-    public GusPartyService(HttpClient httpClient, Uri endpoint = null, Uri apiKeyEndpoint = null)
+    public GusPartyService(HttpClient httpClient, Uri? endpoint = null, Uri? apiKeyEndpoint = null)
     {
         _httpClient = httpClient ?? throw new ArgumentNullException(nameof(httpClient));
         _endpoint = endpoint ?? ProductionEndpoint;

@@ -48,7 +48,7 @@ public class KsefService(
         return xml;
     }
 
-    private string BuildKsefLink(string fileToken, string xml)
+    internal string BuildKsefLink(string fileToken, string xml)
     {
         var doc = System.Xml.Linq.XDocument.Parse(xml);
 
@@ -304,7 +304,7 @@ public class KsefService(
 				{
 					new("Pliki PDF")
 					{
-						Patterns = ["*.PDF"]
+						Patterns = ["*.pdf"]
 					}
 				}
 			});
@@ -338,7 +338,7 @@ public class KsefService(
 		}
 	}
 
-	private static string ComputeFileToken(string xml)
+	internal static string ComputeFileToken(string xml)
     {
         using var sha = SHA256.Create();
         var bytes = Encoding.UTF8.GetBytes(xml);
@@ -366,7 +366,7 @@ public class KsefService(
             ));
         }
 
-        await FileService.SaveDataToFileSystem(items, "xml", ["*.XML"]);
+        await FileService.SaveDataToFileSystem(items, "xml", ["*.xml"]);
     }
 
     public async Task SaveInvoicesUpoToPdf(List<InvoiceSummary> invoicesList)
@@ -405,9 +405,7 @@ public class KsefService(
                 ?? throw new Exception("Brak wybranego folderu");
 
             var fileName = $"UPO-{invoice.KsefNumber}.pdf";
-            // The KSeF number is not passed here, unlike the single-file branch, so --nrKSeF is
-            // omitted for batch UPO PDFs.
-            await RunKsefPdf(outputXmlPath, Path.Combine(outputDirectory, fileName));
+            await RunKsefPdf(outputXmlPath, Path.Combine(outputDirectory, fileName), invoice.KsefNumber);
         }
     }
 

@@ -60,8 +60,11 @@ public static class ServiceRegistrationExtensions
         services.AddTransient<ViewModels.SellerDataViewModel>();
         services.AddTransient<ViewModels.CreateInvoiceViewModel>();
         services.AddTransient<ViewModels.WarehouseItemsViewModel>();
-        services.AddSingleton<GusPartyService>();
-        services.AddSingleton<NbpExchangeRateService>();
+        // Outside service addresses from section ServiceEndpoints; unset ones keep the services' defaults.
+        var endpoints = configuration.GetSection("ServiceEndpoints").Get<Models.ServiceEndpoints>() ?? new();
+        services.AddSingleton(endpoints);
+        services.AddSingleton(sp => new GusPartyService(sp.GetRequiredService<HttpClient>(), endpoints.GusEndpoint, endpoints.GusApiKeyUrl));
+        services.AddSingleton(sp => new NbpExchangeRateService(sp.GetRequiredService<HttpClient>(), endpoints.NbpEndpoint));
 
         return services;
     }

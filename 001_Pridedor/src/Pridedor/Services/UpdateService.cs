@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using Avalonia.Threading;
 using Microsoft.Extensions.Logging;
+using Pridedor.Models;
 
 namespace Pridedor.Services;
 
@@ -15,6 +16,8 @@ public class UpdateService
     private const string INSTALLERURL = "https://downloads.example/pridedor_setup.exe";
 
     private const string VERSIONURL = "https://www.downloads.example/Wersje/pridedor.ver";
+    private readonly Uri _installerUrl = new(INSTALLERURL);
+    private readonly Uri _versionUrl = new(VERSIONURL);
 
     public string? FetchedAppVersion { get; private set; } = null;
     public string AppVersion { get; }
@@ -23,10 +26,12 @@ public class UpdateService
 
     public event EventHandler? UpdateStatusChanged;
 
-    public UpdateService(ILogger<UpdateService> logger)
+    public UpdateService(ILogger<UpdateService> logger, ServiceEndpoints endpoints)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         AppVersion = ConfigService.APP_VERSION;
+        _installerUrl = endpoints.UpdateInstallerUrl ?? _installerUrl;
+        _versionUrl = endpoints.UpdateVersionUrl ?? _versionUrl;
         InitializeAsync();
     }
 
@@ -77,7 +82,7 @@ public class UpdateService
 
     private async Task<string?> FetchAppVersion()
     {
-        string version = await _httpClient.GetStringAsync(VERSIONURL).ConfigureAwait(false);
+        string version = await _httpClient.GetStringAsync(_versionUrl).ConfigureAwait(false);
         return version.Trim();
     }
 
@@ -90,7 +95,7 @@ public class UpdateService
         try
         {
             using HttpResponseMessage response = await _httpClient.GetAsync(
-                INSTALLERURL,
+                _installerUrl,
                 HttpCompletionOption.ResponseHeadersRead)
                 .ConfigureAwait(false);
 
@@ -136,6 +141,10 @@ public class UpdateService
             }
 
             fileStream.Close();
+
+            // Starting the .exe installer is Windows' part; elsewhere the download is where it ends.
+            if (!OperatingSystem.IsWindows())
+                return;
 
             var startInfo = new ProcessStartInfo
             {

@@ -336,6 +336,7 @@ public partial class CreateInvoiceViewModel : ObservableValidator
                         primaryInfo = party,
                     }
                 };
+                SellerErrorMessage = GetMissingSellerFields();
                 await _dialogService.ShowInfoAsync("Dane sprzedawcy zostały automatycznie pobrane z GUS. W celu ich zmiany lub uzupełnienia dodatkowych informacji przejdź do ustawień.");
             }
         }catch

@@ -115,8 +115,9 @@ public partial class InvoiceListViewModel : ObservableObject
         SetDateRangeBasedOnLicense();
         WeakReferenceMessenger.Default.Register<RefreshDataMessage>(this, (_, _) =>
         {
-            // Fire-and-forget. LoadInvoices itself drops the request while a load is busy.
-            LoadInvoicesCommand.ExecuteAsync(null);
+            // Fire-and-forget. The forced load skips the cached list, which may be of other credentials;
+            // it drops the request while a load is busy.
+            ForceLoadInvoicesCommand.ExecuteAsync(null);
         });
         WeakReferenceMessenger.Default.Register<SentInvoiceChangedMessage>(this, (_, _) =>
         {

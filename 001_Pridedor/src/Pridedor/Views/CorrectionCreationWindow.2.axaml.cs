@@ -312,7 +312,7 @@ public partial class CorrectionCreationWindow : Window
         });
 
         var windowTitle = new TextBlock { FontSize = 22, FontWeight = FontWeight.SemiBold };
-        windowTitle.Bind(TextBlock.TextProperty, new ReflectionBinding("WindowTitle"));
+        windowTitle.Bind(TextBlock.TextProperty, new ReflectionBinding("InvoiceNumber"));
         panel.Children.Add(windowTitle);
 
         header.Child = panel;
@@ -350,18 +350,18 @@ public partial class CorrectionCreationWindow : Window
         };
 
         fields.Children.Add(CreateLabeledField("Numer korekty",
-            CreateInvoiceField("RequestedCorrectionNumber", true)));
+            CreateInvoiceField("CorrectionNumber", true)));
 
         var datePicker = new DatePicker();
         datePicker.Classes.Add("invoiceField");
         datePicker.Bind(DatePicker.SelectedDateProperty,
-            new ReflectionBinding("EffectiveDate") { Mode = BindingMode.TwoWay });
+            new ReflectionBinding("CorrectionIssueDate") { Mode = BindingMode.TwoWay });
         var dateField = CreateLabeledField("Data wystawienia", datePicker);
         Grid.SetColumn(dateField, 1);
         fields.Children.Add(dateField);
 
         var reasonField = CreateLabeledField("Przyczyna korekty",
-            CreateInvoiceField("RequestedCorrectionReason", true, "Opcjonalne"));
+            CreateInvoiceField("CorrectionReason", true, "Opcjonalne"));
         Grid.SetColumn(reasonField, 2);
         fields.Children.Add(reasonField);
 
@@ -415,7 +415,7 @@ public partial class CorrectionCreationWindow : Window
         countryBox.MaxLength = 2;
         countryBox.TextAlignment = TextAlignment.Center;
         addressRow.Children.Add(CreateLabeledField("Kraj", countryBox));
-        var addressField = CreateLabeledField("Adres", CreateInvoiceField("BuyerAddress", true));
+        var addressField = CreateLabeledField("Adres", CreateInvoiceField("BuyerAddressLine", true));
         Grid.SetColumn(addressField, 1);
         addressRow.Children.Add(addressField);
         rightColumn.Children.Add(addressRow);
@@ -500,9 +500,8 @@ public partial class CorrectionCreationWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        // The same Warning text also appears in the footer; both bind to one property, so they
-        // always show the same message.
-        warning.Bind(TextBlock.TextProperty, new ReflectionBinding("Warning"));
+        // The line items' error shows here; the footer shows the status message.
+        warning.Bind(TextBlock.TextProperty, new ReflectionBinding("InvoiceItemErrorMessage"));
         BindResource(warning, TextBlock.ForegroundProperty, "SystemControlErrorTextForegroundBrush");
         titlePanel.Children.Add(warning);
         toolbar.Children.Add(titlePanel);
@@ -510,7 +509,7 @@ public partial class CorrectionCreationWindow : Window
         var currencyPanel = new StackPanel { VerticalAlignment = VerticalAlignment.Top };
         Grid.SetColumn(currencyPanel, 1);
         currencyPanel.Children.Add(CreateFieldLabel("Waluta"));
-        var currency = CreateBoundText("CurrencyCode");
+        var currency = CreateBoundText("Currency");
         currency.FontSize = 16;
         currency.FontWeight = FontWeight.SemiBold;
         currencyPanel.Children.Add(currency);
@@ -523,7 +522,7 @@ public partial class CorrectionCreationWindow : Window
         };
         Grid.SetColumn(priceModePanel, 2);
         priceModePanel.Children.Add(CreateFieldLabel("Rodzaj cen"));
-        var priceMode = CreateBoundText("PriceModeDisplay");
+        var priceMode = CreateBoundText("PriceBaseLabel");
         priceMode.FontSize = 16;
         priceMode.FontWeight = FontWeight.SemiBold;
         priceModePanel.Children.Add(priceMode);
@@ -694,13 +693,11 @@ public partial class CorrectionCreationWindow : Window
             FontWeight = FontWeight.SemiBold,
         });
 
-        // This row is bound to NetDelta while the VAT and gross rows show after-correction values;
-        // the label says net after correction, so the bound property decides which figure appears.
-        var netValue = CreateBoundText("NetDelta", "{0:N2}");
+        var netValue = CreateBoundText("TotalNet", "{0:N2}");
         netValue.TextAlignment = TextAlignment.Right;
         panel.Children.Add(CreateSummaryRow(CreateMutedText("Netto"), netValue, CreateMutedCurrency()));
 
-        var vatValue = CreateBoundText("VatAfter", "{0:N2}");
+        var vatValue = CreateBoundText("TotalVat", "{0:N2}");
         vatValue.TextAlignment = TextAlignment.Right;
         panel.Children.Add(CreateSummaryRow(CreateMutedText("VAT"), vatValue, CreateMutedCurrency()));
 
@@ -709,24 +706,24 @@ public partial class CorrectionCreationWindow : Window
         panel.Children.Add(divider);
 
         var grossLabel = new TextBlock { Text = "Brutto", FontSize = 16, FontWeight = FontWeight.SemiBold };
-        var grossValue = CreateBoundText("GrossAfter", "{0:N2}");
+        var grossValue = CreateBoundText("TotalGross", "{0:N2}");
         grossValue.FontSize = 18;
         grossValue.FontWeight = FontWeight.SemiBold;
         grossValue.TextAlignment = TextAlignment.Right;
-        var grossCurrency = CreateBoundText("CurrencyCode");
+        var grossCurrency = CreateBoundText("Currency");
         grossCurrency.FontWeight = FontWeight.SemiBold;
         grossCurrency.VerticalAlignment = VerticalAlignment.Bottom;
         grossCurrency.Margin = new Thickness(0, 0, 0, 2);
         panel.Children.Add(CreateSummaryRow(grossLabel, grossValue, grossCurrency));
 
-        var grossBeforeValue = CreateBoundText("GrossBeforeCorrection", "{0:N2}");
+        var grossBeforeValue = CreateBoundText("OriginalTotalGross", "{0:N2}");
         grossBeforeValue.TextAlignment = TextAlignment.Right;
         BindResource(grossBeforeValue, TextBlock.ForegroundProperty, "SystemControlForegroundBaseMediumBrush");
         panel.Children.Add(CreateSummaryRow(CreateMutedText("Brutto przed korektą"), grossBeforeValue, CreateMutedCurrency()));
 
         // The three-part format forces a sign: 12.5 shows "+12.50", -12.5 shows "-12.50", and zero
         // shows "0.00" with no sign.
-        var deltaValue = CreateBoundText("GrossDelta", "{0:+#,##0.00;-#,##0.00;0.00}");
+        var deltaValue = CreateBoundText("GrossDifference", "{0:+#,##0.00;-#,##0.00;0.00}");
         deltaValue.FontWeight = FontWeight.SemiBold;
         deltaValue.TextAlignment = TextAlignment.Right;
         panel.Children.Add(CreateSummaryRow(CreateMutedText("Różnica"), deltaValue, CreateMutedCurrency()));
@@ -768,7 +765,7 @@ public partial class CorrectionCreationWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             HorizontalAlignment = HorizontalAlignment.Left,
         };
-        var warning = CreateBoundText("Warning");
+        var warning = CreateBoundText("StatusMessage");
         BindResource(warning, TextBlock.ForegroundProperty, "SystemControlErrorTextForegroundBrush");
         warningPanel.Children.Add(warning);
         layout.Children.Add(warningPanel);
@@ -808,9 +805,9 @@ public partial class CorrectionCreationWindow : Window
         // The primary button style fixes a dark foreground; this binding sets the value locally,
         // which outranks the style, so the text follows the theme's high-contrast brush instead.
         BindResource(issueButton, TemplatedControl.ForegroundProperty, "SystemControlForegroundBaseHighBrush");
-        // The footer button is bound to CreateAdvanceCorrectionCommand, so enabling and running it
+        // The footer button is bound to CreateCorrectionCommand, so enabling and running it
         // are decided by that command on the view model.
-        issueButton.Bind(Button.CommandProperty, new ReflectionBinding("CreateAdvanceCorrectionCommand"));
+        issueButton.Bind(Button.CommandProperty, new ReflectionBinding("CreateCorrectionCommand"));
         actionPanel.Children.Add(issueButton);
 
         layout.Children.Add(actionPanel);
@@ -892,7 +889,7 @@ public partial class CorrectionCreationWindow : Window
 
     private static TextBlock CreateMutedCurrency()
     {
-        var currency = CreateBoundText("CurrencyCode");
+        var currency = CreateBoundText("Currency");
         BindResource(currency, TextBlock.ForegroundProperty, "SystemControlForegroundBaseMediumBrush");
         return currency;
     }

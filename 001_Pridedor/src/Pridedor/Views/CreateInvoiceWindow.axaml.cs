@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Pridedor.ViewModels;
@@ -29,6 +30,10 @@ public partial class CreateInvoiceWindow : Window
     public CreateInvoiceWindow()
     {
         InitializeComponent();
+        IDataTemplate[] cellTemplates = [CreateNameEditorTemplate(), CreateQuantityEditorTemplate(), CreateUnitEditorTemplate(),
+            CreateUnitPriceEditorTemplate(), CreateGtuEditorTemplate(), CreateVatRateEditorTemplate(), CreateRemoveLineButtonTemplate()];
+        for (var i = 0; i < cellTemplates.Length; i++)
+            ((DataGridTemplateColumn)LinesGrid.Columns[i]).CellTemplate = cellTemplates[i];
 
         PositionChanged += OnPositionChanged;
 
@@ -283,6 +288,8 @@ public partial class CreateInvoiceWindow : Window
         if (toplevel is Window owner)
         {
             await window.ShowDialog(owner);
+            // The seller data may have changed, so the missing-fields note is worked out again.
+            if (_viewModel is not null) _viewModel.SellerErrorMessage = _viewModel.MissingSellerFields;
         }
         else
         {

@@ -41,7 +41,7 @@ public sealed class WarehouseVatRateConverter : IValueConverter
             VatRateType.Numeric => $"{item.VatRate?.ToString("0.##", culture) ?? "0"}%",
             VatRateType.Zwolniona => "zw",
             VatRateType.Odwrotne => "oo",
-            VatRateType.NiePodlega => "np",
+            VatRateType.NiePodlega => "np I",
             VatRateType.NiePodlegaI => "np I",
             VatRateType.NiePodlegaII => "np II",
             VatRateType.ZeroKr => "0 KR",

@@ -12,7 +12,7 @@ namespace KSeFLibrary.Rendering
     /// </summary>
     public class InvoiceOperations
     {
-        static private string exePath = @"C:\Users\user\Desktop\dev\pridedor\App\Pridedor\Tools\ksef-pdf.exe";
+        static private string exePath = Path.Combine(AppContext.BaseDirectory, "Tools", "ksef-pdf.exe");
         private readonly ILogger<InvoiceOperations> _logger;
 
         public InvoiceOperations(ILogger<InvoiceOperations> logger)

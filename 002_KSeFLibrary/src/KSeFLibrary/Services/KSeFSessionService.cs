@@ -96,6 +96,7 @@ namespace KSeFLibrary.Services
 
             // Replaces any expired entry for this NIP.
             _items[credentials.Nip] = new KSeFSession(openOnlineSessionResponse, encryptionData);
+            Persist();
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ public sealed class CorrectionInvoice
         var usedSlots = lines.Select(line => line.Line.VatRate.GetVatSlot()).ToHashSet();
         var visibleTotals = VatSlotOrder
             .Where(slot => usedSlots.Contains(slot) && totals.ContainsKey(slot))
-            .Select(slot => new CorrectionVatTotal(slot, VatRate.GetVatSlotLabel(slot), totals[slot].Net, totals[slot].Vat))
+            .Select(slot => new CorrectionVatTotal(slot, GetSlotLabel(slot, lines.Select(line => line.Line)), totals[slot].Net, totals[slot].Vat))
             .ToList();
         // Only the difference between new and stored slot gross is applied to the total, so any
         // stored gross not covered by slots survives unchanged.

@@ -73,7 +73,7 @@ public static class CorrectionInvoiceParser
             VatTotals = CorrectionInvoice.VatSlotOrder
                 .Where(slot => Child(invoice, $"P_13_{slot}") != null)
                 .Where(slot => rowSlots == null || rowSlots.Contains(slot))
-                .Select(slot => new CorrectionVatTotal(slot, slot, Decimal(invoice, $"P_13_{slot}") ?? 0, Decimal(invoice, $"P_14_{slot}") ?? 0)).ToList(),
+                .Select(slot => new CorrectionVatTotal(slot, CorrectionInvoice.GetSlotLabel(slot, lines), Decimal(invoice, $"P_13_{slot}") ?? 0, Decimal(invoice, $"P_14_{slot}") ?? 0)).ToList(),
             TotalGross = Decimal(invoice, "P_15") ?? 0
         };
     }

@@ -199,8 +199,10 @@ public partial class SendInvoiceViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            // Other errors only set the message. Status stays at the last reported step.
+            // Other errors set the message. Status stays at the last reported step; an error before
+            // any step (e.g. missing credentials) marks the send as failed so the message shows.
             ErrorMessage = ex.Message;
+            Status ??= SendStepState.SendingFailed;
         }
         finally
         {
