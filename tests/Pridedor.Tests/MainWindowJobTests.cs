@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using KSeFLibrary.Core;
 using KSeFLibrary.Core.Invoices.Models;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Pridedor.Models;
 using Pridedor.Rendering.Models.InvoiceModel;
@@ -29,14 +28,7 @@ public class MainWindowJobTests
     /// <summary>The program's services with the NIP and token stored as the settings window stores them.</summary>
     internal static async Task<ServiceProvider> Provider(string? nip)
     {
-        var config = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
-        {
-            ["ServiceEndpoints:UpdateVersionUrl"] = "http://127.0.0.1:9/pridedor.ver"
-        }).Build();
-        var services = new ServiceCollection();
-        services.AddSingleton<IConfiguration>(config);
-        services.AddApplicationServices(config);
-        var provider = services.BuildServiceProvider();
+        var provider = LocalServer.Services();
         provider.GetRequiredService<CredentialService>().SaveCredentials(nip, nip is null ? null : Token, null);
         await provider.GetRequiredService<KsefTokenService>().ClearTokens();
         return provider;

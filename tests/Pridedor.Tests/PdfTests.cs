@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading.Tasks;
 using KSeF.Client.Core.Models.Invoices;
 using KSeFLibrary.Core;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using PdfSharpCore.Pdf.IO;
 using Pridedor.Models;
@@ -33,11 +32,6 @@ public class PdfTests
         </Faktura>
         """;
 
-    static ServiceProvider Provider()
-    {
-        return LocalServer.Services();
-    }
-
     /// <summary>Stores the NIP and token as the settings do and sends the invoices to the KSeF stand-in; returns them as grid rows.</summary>
     static async Task<List<InvoiceSummaryWrapper>> Send(IServiceProvider provider, params string[] numbers)
     {
@@ -59,7 +53,7 @@ public class PdfTests
     [Fact]
     public async Task InvoicePdfIsRenderedIntoTheCacheOnce()
     {
-        using var provider = Provider();
+        using var provider = LocalServer.Services();
         var row = (await Send(provider, "FV/PDF/1")).Single();
         var ksef = provider.GetRequiredService<KsefService>();
 
@@ -75,7 +69,7 @@ public class PdfTests
     [Fact]
     public async Task TwoSelectedInvoicesPrintAsOneMergedDocument()
     {
-        using var provider = Provider();
+        using var provider = LocalServer.Services();
         var rows = await Send(provider, "FV/DRUK/1", "FV/DRUK/2");
         var spool = Environment.GetEnvironmentVariable("PRIDEDOR_PRINT_SPOOL")!;
 
@@ -90,7 +84,7 @@ public class PdfTests
     [Fact]
     public async Task UpoIsFoundThroughTheSendingSession()
     {
-        using var provider = Provider();
+        using var provider = LocalServer.Services();
         var row = (await Send(provider, "FV/UPO/1")).Single();
         var ksef = provider.GetRequiredService<KsefService>();
 
@@ -104,7 +98,7 @@ public class PdfTests
     [Fact]
     public async Task UpoOfAnInvoiceInNoSessionIsReported()
     {
-        using var provider = Provider();
+        using var provider = LocalServer.Services();
         await Send(provider);
         var unknown = new InvoiceSummary { KsefNumber = $"{Nip}-20260305-000000000000-00", InvoicingDate = DateTimeOffset.Now };
 
@@ -116,7 +110,7 @@ public class PdfTests
     [Fact]
     public async Task LibraryRendersPdfWithTheToolBesideTheProgram()
     {
-        using var provider = Provider();
+        using var provider = LocalServer.Services();
         var input = Path.Combine(TestEnvironment.Root, "library-invoice.xml");
         File.WriteAllText(input, InvoiceXml("FV/LIB/1"));
         var output = Path.ChangeExtension(input, ".pdf");
@@ -136,7 +130,7 @@ public class PdfTests
     [Fact]
     public void KsefLinkNeedsSellerNipIssueDateAndToken()
     {
-        using var provider = Provider();
+        using var provider = LocalServer.Services();
         var ksef = provider.GetRequiredService<KsefService>();
 
         Assert.Equal($"https://qr.ksef.mf.gov.pl/invoice/{Nip}/05-03-2026/tok", ksef.BuildKsefLink("tok", InvoiceXml("FV/QR/1")));

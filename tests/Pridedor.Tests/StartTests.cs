@@ -1,5 +1,4 @@
 using System.IO;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Pridedor.Services;
 using Pridedor.ViewModels;

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using KSeFLibrary.Core.Exceptions;
 using Pridedor.Models;
@@ -19,6 +18,8 @@ public class CredentialService
     private readonly IStorageService _storageService;
     private readonly LicenseManager _licenseManager = new(LicenseSecret);
     private CredentialsData _data;
+    private X509Certificate2? _certificate;
+    private bool _certificateLoaded;
 
     public event EventHandler? LicenseChanged;
 
@@ -36,19 +37,27 @@ public class CredentialService
     public bool isLicensed =>
         _data.License is { } license && license.Nip == _data.Nip && license.ExpiresOn > DateTime.Now;
 
+    /// <summary>
+    /// Loaded from the certificate files once and kept until the credentials are saved again, which
+    /// is how the settings add or delete the files.
+    /// </summary>
     public X509Certificate2? Certificate
     {
         get
         {
+            if (_certificateLoaded)
+                return _certificate;
             try
             {
-                return KSeFLibrary.Core.CredentialsData.LoadCertificateFiles(
+                _certificate = KSeFLibrary.Core.CredentialsData.LoadCertificateFiles(
                     FileService.GetCertPath(), FileService.GetCertKeyPath(), _data.KeyPassword ?? string.Empty);
             }
             catch
             {
-                return null;
+                _certificate = null;
             }
+            _certificateLoaded = true;
+            return _certificate;
         }
     }
 
@@ -78,6 +87,7 @@ public class CredentialService
         _data.Nip = nip;
         _data.Token = token;
         _data.KeyPassword = keyPassword;
+        _certificateLoaded = false;
         _storageService.Save(CredentialsFileName, _data);
         if (wasLicensed != isLicensed)
             LicenseChanged?.Invoke(this, EventArgs.Empty);

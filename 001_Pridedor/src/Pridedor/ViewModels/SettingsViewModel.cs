@@ -84,7 +84,7 @@ public partial class SettingsViewModel : ObservableValidator
 
     private void RefreshCertificate()
     {
-        using var certificate = _credentialService.Certificate;
+        var certificate = _credentialService.Certificate;
         HasCertificate = certificate != null;
         if (certificate == null) return;
         var info = CertificateInfo.FromCertificate(certificate);
