@@ -16,8 +16,8 @@ public class UpdateService
     private const string INSTALLERURL = "https://downloads.example/pridedor_setup.exe";
 
     private const string VERSIONURL = "https://www.downloads.example/Wersje/pridedor.ver";
-    private readonly Uri _installerUrl = new(INSTALLERURL);
-    private readonly Uri _versionUrl = new(VERSIONURL);
+    private readonly Uri _installerUrl;
+    private readonly Uri _versionUrl;
 
     public string? FetchedAppVersion { get; private set; } = null;
     public string AppVersion { get; }
@@ -30,8 +30,8 @@ public class UpdateService
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
         AppVersion = ConfigService.APP_VERSION;
-        _installerUrl = endpoints.UpdateInstallerUrl ?? _installerUrl;
-        _versionUrl = endpoints.UpdateVersionUrl ?? _versionUrl;
+        _installerUrl = endpoints.UpdateInstallerUrl ?? new Uri(INSTALLERURL);
+        _versionUrl = endpoints.UpdateVersionUrl ?? new Uri(VERSIONURL);
         InitializeAsync();
     }
 
