@@ -26,8 +26,7 @@ namespace KSeF.Client.Api.Services.Internal;
 
 internal sealed class StandInServer : IKSeFClient
 {
-    // Callers compare token and session expiry with Central European wall-clock time read as local
-    // time, which runs up to two hours ahead on a UTC machine, so lifetimes are kept well above that.
+    // How long an authentication operation, the tokens and an online session stay valid.
     static readonly TimeSpan AuthLifetime = TimeSpan.FromMinutes(30), AccessLifetime = TimeSpan.FromHours(12),
         RefreshLifetime = TimeSpan.FromDays(7), SessionLifetime = TimeSpan.FromHours(12);
     static readonly ConcurrentDictionary<string, RSA> Keys = new();

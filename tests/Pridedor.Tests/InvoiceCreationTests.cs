@@ -224,10 +224,14 @@ public class InvoiceCreationTests
     [Fact]
     public void ForeignCurrencyCarriesTheRateAndVatInPln()
     {
-        var xml = Fa3XmlWriter.Build(InvoiceWith("EUR", 4.3215m, Vat23));
+        var path = Path.Combine(TestEnvironment.Root, "faktura-eur.xml");
+        Fa3XmlWriter.Save(InvoiceWith("EUR", 4.3215m, Vat23), path);
+        var xml = XDocument.Load(path);
 
         Assert.Equal(("EUR", "23.00", "99.39", "4.3215"), (Field(xml, "KodWaluty"), Field(xml, "P_14_1"), Field(xml, "P_14_1W"), Field(xml, "KursWaluty")));
+        // An invoice that fails to build leaves the file saved earlier as it was.
         Assert.Equal("Faktura w walucie obcej wymaga kursu waluty.",
-            Assert.Throws<InvalidOperationException>(() => Fa3XmlWriter.Build(InvoiceWith("EUR", null, Vat23))).Message);
+            Assert.Throws<InvalidOperationException>(() => Fa3XmlWriter.Save(InvoiceWith("EUR", null, Vat23), path)).Message);
+        Assert.Equal("4.3215", Field(XDocument.Load(path), "KursWaluty"));
     }
 }

@@ -69,6 +69,26 @@ public class LibraryTests
         Assert.Equal(sent.KsefInvoiceNumber, byReference.KsefInvoiceNumber);
         Assert.Equal((true, sent.KsefInvoiceNumber, sent.SessionReferenceNumber), (byNumber.IsSuccess, byNumber.KsefInvoiceNumber, byNumber.SessionReferenceNumber));
         Assert.Equal((false, 404), (unknown.IsSuccess, unknown.statusCode));
+
+        // Over KSeF's request limit the sent invoice is not reported as never sent.
+        Environment.SetEnvironmentVariable("KSEF_STANDIN_RATE_LIMIT", "0");
+        try
+        {
+            using var limited = Provider();
+            var refused = await limited.GetRequiredService<Library>().InvoiceStatusFromNumber(Nip, "token", "FV/STATUS/1", DateTimeOffset.Now);
+            Assert.Equal((false, 429), (refused.IsSuccess, refused.statusCode));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("KSEF_STANDIN_RATE_LIMIT", null);
+        }
+    }
+
+    [Fact]
+    public void SessionIsValidUntilItsExpiryWhateverTheMachineTimeZone()
+    {
+        Assert.True(new KSeFSession("sesja", DateTimeOffset.UtcNow.AddMinutes(30), null!).IsValid());
+        Assert.False(new KSeFSession("sesja", DateTimeOffset.UtcNow.AddSeconds(5), null!).IsValid());
     }
 
     [Fact]
@@ -88,6 +108,10 @@ public class LibraryTests
         ksef.UpdateCredentials(Nip, certPath, keyPath, "haslo");
         using (var stored = provider.GetRequiredService<CertificateStoreService>().Load(info.Thumbprint))
             Assert.True(stored.HasPrivateKey);
+        // A token request with no token keeps the stored certificate.
+        Assert.Equal(404, (await ksef.InvoiceStatusFromNumber(Nip, "", "FV/CERT/1", DateTimeOffset.Now)).statusCode);
+        provider.GetRequiredService<CredentialsService<CredentialsData>>().GetCredentials(Nip, out var kept);
+        Assert.NotNull(kept.Certificate);
 
         Assert.True(await ksef.DeleteCertificate(info.Thumbprint.ToLowerInvariant()));
         Assert.False(provider.GetRequiredService<CredentialsService<CredentialsData>>().HasCredentials(Nip));

@@ -118,6 +118,8 @@ public class PdfTests
         await provider.GetRequiredService<KSeFLibrary.KSeFLibrary>().GeneratePdf(input, output);
 
         Assert.Equal(1, PdfReader.Open(output, PdfDocumentOpenMode.Import).PageCount);
+        // A file the tool can't read fails even though the earlier PDF is still at the output path.
+        await Assert.ThrowsAsync<Exception>(() => provider.GetRequiredService<KSeFLibrary.KSeFLibrary>().GeneratePdf(Path.Combine(TestEnvironment.Root, "brak.xml"), output));
     }
 
     [Fact]

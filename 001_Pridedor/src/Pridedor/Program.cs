@@ -34,15 +34,15 @@ sealed class Program
         SetDefaultCulture();   
             
         // Destructuring rules keep token strings and the key password out of logs. Tokens appear
-        // only as Valid or Invalid against the current Central European time, or null when
+        // only as Valid or Invalid against the current time, or null when
         // missing, and credentials only as presence flags plus the listed fields. Files roll daily
         // with a date suffix, keep 31 files and cap each at 1073741824 bytes (1 GiB).
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Debug()
             .Destructure.ByTransforming<TokensData>(t => new
             {
-                AccessToken = t.AccessToken?.Token != null ? t.AccessToken.ValidUntil > (DateTimeOffset)TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time")) ? "Valid" : "Invalid" : null!,
-                RefreshToken = t.RefreshToken?.Token != null ? t.RefreshToken.ValidUntil > (DateTimeOffset)TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time")) ? "Valid" : "Invalid" : null!,
+                AccessToken = t.AccessToken?.Token != null ? t.AccessToken.ValidUntil > DateTimeOffset.UtcNow ? "Valid" : "Invalid" : null!,
+                RefreshToken = t.RefreshToken?.Token != null ? t.RefreshToken.ValidUntil > DateTimeOffset.UtcNow ? "Valid" : "Invalid" : null!,
             })
             .Destructure.ByTransforming<CredentialsData>(t => new
             {

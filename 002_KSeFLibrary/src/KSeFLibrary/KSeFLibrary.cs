@@ -65,12 +65,12 @@ public class KSeFLibrary
         {
             data = await _service.ResolveInvoiceFromInvoiceNo(invoiceNo, invoiceDate, credentials);
         }
-        catch (KsefRateLimitException)
+        catch (KsefRateLimitException e)
         {
-            // A rate-limited lookup is reported the same way as an invoice that was not found,
-            // with no exception, so callers cannot tell the two apart.
+            // A rate-limited lookup is reported with no exception, as HTTP 429, so callers do not
+            // take it for an invoice that was never sent.
             _logger.LogWarning("Rate limit on number refresh reached, silently failing");
-            return InvoiceResultStatus.Failure(404, "Nie wysłano");
+            return InvoiceResultStatus.Failure(429, e.Message);
         }
 
         if (data == null)
@@ -166,9 +166,9 @@ public class KSeFLibrary
         // With nothing stored, an empty token is still stored; Validate below is what rejects it.
         if (stored == null) return CredentialsData.FromToken(nip, auth.Token ?? string.Empty);
 
-        var switchedToToken = stored.authMethod != AuthMethod.Token;
-        // A blank token in the request keeps the stored one, so callers may omit the token once it
-        // has been saved.
+        var switchedToToken = stored.authMethod != AuthMethod.Token && !string.IsNullOrWhiteSpace(auth.Token);
+        // A blank token in the request keeps the stored token or certificate, so callers may omit
+        // the token once it has been saved.
         var tokenChanged = !string.IsNullOrWhiteSpace(auth.Token) && stored.Token != auth.Token;
         if (!switchedToToken && !tokenChanged) return null;
 

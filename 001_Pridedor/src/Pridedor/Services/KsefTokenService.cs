@@ -24,9 +24,7 @@ public class KsefTokenService
     
     private const string TokenCacheFile = "token.token";
 
-    private DateTime _currentDate =>
-        TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow,
-            TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time"));
+    private DateTimeOffset _currentDate => DateTimeOffset.UtcNow;
     
     private bool _initialized = false;
     

@@ -145,7 +145,7 @@ public static class CountryCodeHelper
         { "JO", "Jordania" },
         { "JP", "Japonia" },
         { "KE", "Kenia" },
-        { "KG", "Kirgistana" },
+        { "KG", "Kirgistan" },
         { "KH", "Kambodża" },
         { "KI", "Kiribati" },
         { "KM", "Komory" },

@@ -29,9 +29,9 @@ namespace KSeFLibrary.Core
             Encryption = encryption;
         }
         /// <summary>
-        /// Current wall-clock time in Central European time, compared against ValidUntil.
+        /// The current instant, compared against ValidUntil whatever the machine's time zone.
         /// </summary>
-        private DateTime _currentDate => TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time"));
+        private DateTimeOffset _currentDate => DateTimeOffset.UtcNow;
         /// <summary>
         /// A session counts as valid only with a reference number and more than ten seconds left
         /// before ValidUntil; a null ValidUntil is never valid.

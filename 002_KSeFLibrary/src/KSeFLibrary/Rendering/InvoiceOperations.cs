@@ -71,9 +71,9 @@ namespace KSeFLibrary.Rendering
 
             var errorOutput = await errorOutputTask;
 
-            // Success is judged by the output file existing, not by the exit code; a file left
-            // over from an earlier run also counts as success.
-            if (File.Exists(outputPath))
+            // Success needs both a zero exit code and the output file, so a file left over from an
+            // earlier run does not count as success.
+            if (process.ExitCode == 0 && File.Exists(outputPath))
                 _logger.LogInformation("Successfully generated PDF at: {OutputPath}", outputPath);
             else
             {

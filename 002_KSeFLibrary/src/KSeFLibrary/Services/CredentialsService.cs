@@ -112,13 +112,13 @@ public class CredentialsService<T> where T : class, ICredentialsData
         {
             try
             {
-                // A missing file (null) or any load failure starts an empty store, so unreadable
-                // credentials are dropped silently and are overwritten by the next save.
+                // A missing file (null) starts an empty store. A load failure is thrown, so unreadable
+                // credentials are not replaced by an empty store at the next save.
                 return storageService.Load<Dictionary<string, T>>(FileName) ?? new Dictionary<string, T>();
             }
-            catch
+            catch (Exception ex)
             {
-                return new Dictionary<string, T>();
+                throw new Exception($"Failed to load credentials: {ex.Message}", ex);
             }
         }
 

@@ -40,12 +40,12 @@ public static class Fa3XmlWriter
             Indent = false
         };
 
+        // Build runs before the file is created, so an invoice that fails to build leaves the file
+        // at the path as it was.
+        var doc = Build(invoice);
+
         using var fs = File.Create(path);
         using var xw = XmlWriter.Create(fs, settings);
-
-        // The file is created before Build runs, so an invoice that fails to build still leaves an
-        // empty or partial file at the path.
-        var doc = Build(invoice);
 
         doc.Save(xw);
     }

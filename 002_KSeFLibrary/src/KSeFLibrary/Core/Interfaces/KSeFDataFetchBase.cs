@@ -28,7 +28,7 @@ namespace KSeFLibrary.Core.Interfaces
             _lock = new SemaphoreSlim(1, 1);
             _items = new(StringComparer.Ordinal);
         }
-        protected DateTime _currentDate => TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, TimeZoneInfo.FindSystemTimeZoneById("Central European Standard Time"));
+        protected DateTimeOffset _currentDate => DateTimeOffset.UtcNow;
         protected abstract string CacheFile { get; }
         /// <summary>
         /// Double-checked load: the first check skips the lock once loaded, the second stops a
