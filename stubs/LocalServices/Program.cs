@@ -55,7 +55,7 @@ object? Gus(string method, JsonNode? body, string? sid)
 {
     if (method == "Zaloguj")
     {
-        if ((string?)body?["pKluczUzytkownika"] != File.ReadAllText(Path.Combine(data, "gus-key.txt")))
+        if ((string?)body?["pKluczUzytkownika"] != File.ReadAllText(Path.Combine(data, "gus-key.txt")).Trim())
             return "";
         var id = Convert.ToHexString(RandomNumberGenerator.GetBytes(10)).ToLowerInvariant();
         sessions.Add(id);

@@ -23,7 +23,7 @@ public class WarehouseTests
         var configService = provider.GetRequiredService<ConfigService>();
         configService.Config = configService.Config with
         {
-            Seller = new SellerProfile { primaryInfo = new Party { Name = "Stara Firma", CountryCode = "PL", AddressLine = "ul. Krótka 1" } }
+            Seller = new SellerProfile { primaryInfo = new Party { NIP = "5261040828", Name = "Stara Firma", CountryCode = "PL", AddressLine = "ul. Krótka 1" } }
         };
         return provider;
     }
@@ -107,7 +107,7 @@ public class WarehouseTests
         var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Pridedor", "appsettings.json");
         var stored = new ConfigurationBuilder().AddJsonFile(path).Build().GetSection("AppConfig").Get<AppConfig>()!.Seller!;
         Assert.True(closed);
-        Assert.Equal(("", "Nowa Firma sp. z o.o.", "PL", "ul. Prosta 1, 00-001 Warszawa", "biuro@firma.test"),
+        Assert.Equal(("5261040828", "Nowa Firma sp. z o.o.", "PL", "ul. Prosta 1, 00-001 Warszawa", "biuro@firma.test"),
             (stored.primaryInfo.NIP, stored.primaryInfo.Name, stored.primaryInfo.CountryCode, stored.primaryInfo.AddressLine, stored.primaryInfo.Email));
         Assert.Equal(("Bank", "PL61109010140000071219812874", "TESTPLPW"),
             (stored.BankAccount.BankName, stored.BankAccount.AccountNumber, stored.BankAccount.Swift));

@@ -364,10 +364,9 @@ public static class Fa3Parser
                 }
                 else
                 {
-                    // Non-numeric rates keep net and gross equal; unlike the gross branch, these
-                    // stay unrounded until the fields below.
-                    unitGrossPrice = netUnitPrice;
-                    grossValue = netValue;
+                    // Non-numeric rates keep net and gross equal, rounded as the net fields below.
+                    unitGrossPrice = RoundMoney(netUnitPrice);
+                    grossValue = RoundMoney(netValue);
                 }
 
                 body.Lines.Add(new InvoiceLine

@@ -122,6 +122,8 @@ namespace Pridedor.Services
                 // The window list is copied first, since showing the dialog adds it to
                 // desktop.Windows while the list is still being used.
                 var activeWindows = desktop.Windows.ToList();
+                // Each window gets back the opacity it had, so windows an outer dialog dimmed stay dimmed.
+                var previousOpacity = activeWindows.ToDictionary(w => w, w => (w.Content as Avalonia.Controls.Control)?.Opacity ?? 1.0);
                 // The dialog is owned by the window the user is working in, which can be another
                 // dialog; the main window is the fallback.
                 var ownerWindow = activeWindows.FirstOrDefault(w => w.IsActive && w.IsVisible) ?? desktop.MainWindow;
@@ -184,7 +186,7 @@ namespace Pridedor.Services
                         {
                             if (w.Content is Avalonia.Controls.Control content)
                             {
-                                content.Opacity = 1.0;
+                                content.Opacity = previousOpacity.GetValueOrDefault(w, 1.0);
                             }
                         }
                     }

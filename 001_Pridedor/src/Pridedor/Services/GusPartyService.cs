@@ -217,7 +217,8 @@ public sealed class GusPartyService
 
         var content = await response.Content.ReadAsByteArrayAsync(cancellationToken)
             .ConfigureAwait(false);
-        var apiKey = DecodeApiKey(content);
+        // The key file is plain text; a trailing line break is not part of the key.
+        var apiKey = DecodeApiKey(content).Trim();
 
         if (string.IsNullOrWhiteSpace(apiKey))
             throw new InvalidOperationException("The GUS API key endpoint returned an empty response.");

@@ -134,9 +134,9 @@ public class KsefService(
         await process.WaitForExitAsync();
         var errorOutput = await errorOutputTask;
 
-        // Success is judged by whether the output file exists, not by exit code. A PDF left over
-        // from an earlier run at the same path would therefore count as success.
-        if (File.Exists(outputPath))
+        // Success needs both a zero exit code and the output file, so a PDF left over from an
+        // earlier run at the same path does not hide a failed one.
+        if (process.ExitCode == 0 && File.Exists(outputPath))
             _logger.LogInformation("Successfully generated PDF at: {OutputPath}", outputPath);
         else
         {
@@ -200,8 +200,8 @@ public class KsefService(
 
         foreach (var pdfPath in pdfFiles)
         {
-            // A missing file is only logged; the open below then throws, the catch logs it, and
-            // the combined document silently lacks those pages.
+            // A missing file is logged; the open below then throws, and the catch logs it and
+            // rethrows, so no combined document lacking those pages is saved.
             if (!File.Exists(pdfPath)) { _logger.LogCritical("Error creating combined pdf: pdf {pdfPath} doesn't exist", pdfPath); }
             try
             {
@@ -217,6 +217,7 @@ public class KsefService(
             catch (Exception ex)
             {
                 _logger.LogCritical("Error processing {pdfPath}: {message}", pdfPath, ex.Message);
+                throw;
             }
         }
 

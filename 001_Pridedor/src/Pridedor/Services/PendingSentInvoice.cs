@@ -40,9 +40,7 @@ public class KsefQueryService
         _ksefTokenService = ksefTokenService ?? throw new ArgumentNullException(nameof(ksefTokenService));
         _sentInvoiceStore = sentInvoiceStore ?? throw new ArgumentNullException(nameof(sentInvoiceStore));
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        // Throws ArgumentException rather than ArgumentNullException, so callers catching only the
-        // null variant will not see this one.
-        _ksefService = ksefService ?? throw new ArgumentException(nameof(ksefTokenService));
+        _ksefService = ksefService ?? throw new ArgumentNullException(nameof(ksefService));
     }
 
     public async Task<ICollection<InvoiceSummary>> GetInvoiceMetadata(InvoiceQueryFilters filters, CancellationToken cancellationToken = default)

@@ -237,7 +237,7 @@ public partial class CreateInvoiceViewModel : ObservableValidator
     /// </summary>
     public decimal RemainingAmount => Math.Max(0, TotalGross - PaidAmount.GetValueOrDefault());
 
-    public bool IsSellerDataComplete { get; }
+    public bool IsSellerDataComplete { get; private set; }
 
     public Invoice? CreatedInvoice { get; private set; }
 
@@ -337,6 +337,7 @@ public partial class CreateInvoiceViewModel : ObservableValidator
                     }
                 };
                 SellerErrorMessage = GetMissingSellerFields();
+                IsSellerDataComplete = SellerErrorMessage.Length == 0;
                 await _dialogService.ShowInfoAsync("Dane sprzedawcy zostały automatycznie pobrane z GUS. W celu ich zmiany lub uzupełnienia dodatkowych informacji przejdź do ustawień.");
             }
         }catch

@@ -266,7 +266,7 @@ public partial class InvoiceListViewModel : ObservableObject
 
     /// <summary>
     /// Writing From or To below raises PropertyChanged again and re-enters this handler. The nested
-    /// call starts its load first. The later call is dropped by the IsBusy check or served from the
+    /// call starts its load first. The later call cancels it and loads again, or is served from the
     /// cache.
     /// </summary>
     private async void OnInternalDateChanged(object? sender, PropertyChangedEventArgs e)
@@ -295,7 +295,7 @@ public partial class InvoiceListViewModel : ObservableObject
                 SelectedDateFrame.To = targetDate;
             }
             // If this changes the time frame to a preset, the setter replaces the date frame and
-            // starts a load. The call below then returns early or uses the cache.
+            // starts a load. The call below then replaces that load or uses the cache.
             SetTimeFrameIfSelectedDateFrameMatchesPreset();
             await LoadInvoices();
         }
@@ -488,8 +488,9 @@ public partial class InvoiceListViewModel : ObservableObject
             return;
         }
 
-        // Without credentials nothing is fetched, and the current lists stay as they are.
-        if (!_credentialService.CanAuthenticate || IsBusy)
+        // Without credentials nothing is fetched, and the current lists stay as they are. A load
+        // still running is canceled below, so its results are not stored for another mode or range.
+        if (!_credentialService.CanAuthenticate)
             return;
 
         if (_loadingCts != null)

@@ -63,6 +63,7 @@ public sealed record VatRateOption(
 public partial class SellerDataViewModel : ObservableObject
 {
     private readonly ConfigService _configService;
+    private readonly string _nip;
     [ObservableProperty]
     private string? _name;
 
@@ -103,6 +104,7 @@ public partial class SellerDataViewModel : ObservableObject
         var currentNip = !string.IsNullOrWhiteSpace(existingSeller?.primaryInfo?.NIP)
             ? existingSeller?.primaryInfo?.NIP
             : credentialService.Nip ?? string.Empty;
+        _nip = currentNip!;
 
         // With no stored primary info the registry lookup runs; bank fields then stay null until
         // the user fills them in.
@@ -155,14 +157,14 @@ public partial class SellerDataViewModel : ObservableObject
     private void Save()
     {
         // Replaces the whole seller record on a copy of the config. Every text field is trimmed
-        // and null becomes an empty string, and NIP is always stored as an empty string.
+        // and null becomes an empty string; NIP is the one the window was opened with.
         _configService.Config = _configService.Config with
         {
             Seller = new()
             {
                 primaryInfo = new()
                 {
-                    NIP = string.Empty,
+                    NIP = _nip,
 
                     Name = Name?.Trim() ?? string.Empty,
                     CountryCode = CountryCode?.Trim() ?? string.Empty,

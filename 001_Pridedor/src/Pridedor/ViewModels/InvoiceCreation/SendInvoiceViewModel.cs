@@ -199,10 +199,12 @@ public partial class SendInvoiceViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            // Other errors set the message. Status stays at the last reported step; an error before
-            // any step (e.g. missing credentials) marks the send as failed so the message shows.
+            // Other errors set the message and end a step still in progress: before the invoice was
+            // handed over (or before any step, e.g. missing credentials) the send failed, after it
+            // the status could not be fetched. A step that already ended keeps its status.
             ErrorMessage = ex.Message;
-            Status ??= SendStepState.SendingFailed;
+            Status = Status is null or SendStepState.Sending or SendStepState.SendingTakingTooLong ? SendStepState.SendingFailed
+                : IsInProgress ? SendStepState.PendingStatusFailed : Status;
         }
         finally
         {
