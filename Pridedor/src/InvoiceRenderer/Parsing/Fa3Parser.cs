@@ -405,27 +405,27 @@ public static class Fa3Parser
             {
                 // Dla korekty liczymy różnicę (po) minus (przed) na kwotach netto i brutto.
 
-                var netAfter = RoundMoney(
+                var netDifference = RoundMoney(
                     vatGroup.Where(x => !x.IsPreviousState).Sum(x => x.NetValue)
                     - vatGroup.Where(x => x.IsPreviousState).Sum(x => x.NetValue)
                 );
 
                 // After minus before, e.g. after 123.00 and before 246.00 gives -123.00; a
                 // negative result means the correction lowers the amount.
-                var grossAfter = RoundMoney(
+                var grossDifference = RoundMoney(
                     vatGroup.Where(x => !x.IsPreviousState).Sum(x => x.GrossValue)
                     - vatGroup.Where(x => x.IsPreviousState).Sum(x => x.GrossValue)
                 );
 
                 // VAT is gross minus net of the differences, not a rate applied to net, so it
                 // matches the rounded line values.
-                var vatAfter = RoundMoney(grossAfter - netAfter);
+                var vatDifference = RoundMoney(grossDifference - netDifference);
 
                 body.VatSummaries.Add(new VatSummary
                 {
                     VatRate = vat,
-                    Net = netAfter,
-                    Vat = vatAfter
+                    Net = netDifference,
+                    Vat = vatDifference
                 });
             }
             else

@@ -264,7 +264,7 @@ namespace InvoiceRenderer.Rendering
     <td class=""table-basic__cell"">{WebUtility.HtmlEncode(l.Name)}</td>
     <td class=""table-basic__cell table-basic__cell--to-right"">{Format(l.DisplayUnitPrice)}</td>
     <td class=""table-basic__cell table-basic__cell--to-right"">{WebUtility.HtmlEncode(Convert.ToString(l.Quantity))}</td>
-    <td class=""table-basic__cell"">{WebUtility.HtmlEncode(Convert.ToString(l.Unit))}</td>
+    <td class=""table-basic__cell"">{WebUtility.HtmlEncode(l.Unit)}</td>
     <td class=""table-basic__cell"">{WebUtility.HtmlEncode(Convert.ToString(l.VatRate))}</td>
     <td class=""table-basic__cell table-basic__cell--to-right"">{Format(l.DisplayLineValue)}</td>
     {previousState}

@@ -160,8 +160,7 @@ namespace Pridedor.Services
         /// </summary>
         public string InvoicePdfPath(string ksefNumber)
         {
-            string path = Path.Combine(AppDataPath, $"Faktura_{ksefNumber}.pdf");
-            return path;
+            return Path.Combine(AppDataPath, $"Faktura_{ksefNumber}.pdf");
         }
 
         /// <summary>
@@ -333,10 +332,10 @@ namespace Pridedor.Services
         }
 
         /// <summary>
-        /// Despite its name, this opens a save dialog. It returns the chosen target path, or null
-        /// on cancel, and writes nothing itself.
+        /// Opens a save dialog. It returns the chosen target path, or null on cancel, and writes
+        /// nothing itself.
         /// </summary>
-        public static async Task<string?> SelectFile(string suggestedName,string extension,List<string> patterns)
+        public static async Task<string?> SelectSaveFilePath(string suggestedName,string extension,List<string> patterns)
         {
             var mainWindow = (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
             var topLevel = TopLevel.GetTopLevel(mainWindow);
@@ -403,8 +402,7 @@ namespace Pridedor.Services
                 if (file != null)
                 {
                     string fullPath = file.Path.LocalPath;
-                    string content = item.Data;
-                    await File.WriteAllTextAsync(fullPath, content);
+                    await File.WriteAllTextAsync(fullPath, item.Data);
                 }
             }
             else

@@ -228,7 +228,7 @@ public class KsefService(
 
     public async Task SaveExportList(IEnumerable<InvoiceSummary> invoicesList, DateFrame dateFrame)
     {
-        var filePath = await FileService.SelectFile("zestawienie_" + dateFrame, "csv", ["*.csv"]);
+        var filePath = await FileService.SelectSaveFilePath("zestawienie_" + dateFrame, "csv", ["*.csv"]);
         if (filePath == null)
             return;
 
@@ -396,7 +396,7 @@ public class KsefService(
             if (invoicesList.Count <= 1)
             {
                 var suggestedName = $"UPO-{invoice.KsefNumber}";
-                var outputPath = await FileService.SelectFile(suggestedName, "pdf", ["*.pdf"])
+                var outputPath = await FileService.SelectSaveFilePath(suggestedName, "pdf", ["*.pdf"])
                     ?? throw new Exception("Brak wybranego pliku");
                 await RunKsefPdf(outputXmlPath, outputPath, invoice.KsefNumber);
                 return;

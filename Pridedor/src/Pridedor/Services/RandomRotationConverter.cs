@@ -19,7 +19,7 @@ public class RandomRotationConverter : IValueConverter
 
         // First call for an object picks a random angle in [0, 360); later calls reuse it, so
         // re-rendering does not spin the item.
-        double angle = (double)_angles.GetValue(value, _ => (object)(Random.Shared.NextDouble() * 360));
+        double angle = (double)_angles.GetValue(value, _ => Random.Shared.NextDouble() * 360);
         
         return new RotateTransform(angle);
     }

@@ -795,10 +795,9 @@ public partial class CreateInvoiceViewModel : ObservableValidator
 
         // Joins the field names in Polish, for example three missing fields give "NIP, nazwe i
         // adres". An empty result means the seller data is complete.
-        var message = missingFields.Count > 1
+        return missingFields.Count > 1
             ? string.Join(", ", missingFields.Take(missingFields.Count - 1)) + " i " + missingFields.Last()
             : string.Join(", ", missingFields);
-        return message;
     }
 
     private Invoice BuildInvoice()
@@ -850,7 +849,7 @@ public partial class CreateInvoiceViewModel : ObservableValidator
             });
         }
 
-        var invoice = new Invoice
+        return new Invoice
         {
             Header = new Header
             {
@@ -877,8 +876,6 @@ public partial class CreateInvoiceViewModel : ObservableValidator
             ReceiverRole = IsReciverPresent ? ReceiverRole : null,
             Body = body
         };
-
-        return invoice;
     }
 
     private Party BuildBuyer() => new()

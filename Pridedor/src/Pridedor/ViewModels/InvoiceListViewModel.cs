@@ -226,7 +226,7 @@ public partial class InvoiceListViewModel : ObservableObject
     {
         get => SelectedMode == ModeType.Purchase ? 0 : 1;
         // Any value other than 1 selects purchases.
-        set => SelectedMode = (ModeType)(value == 1 ? ModeType.Sale : ModeType.Purchase);
+        set => SelectedMode = value == 1 ? ModeType.Sale : ModeType.Purchase;
     }
 
 

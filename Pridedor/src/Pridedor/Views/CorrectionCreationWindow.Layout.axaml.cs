@@ -311,9 +311,9 @@ public partial class CorrectionCreationWindow : Window
             FontWeight = FontWeight.SemiBold,
         });
 
-        var windowTitle = new TextBlock { FontSize = 22, FontWeight = FontWeight.SemiBold };
-        windowTitle.Bind(TextBlock.TextProperty, new ReflectionBinding("InvoiceNumber"));
-        panel.Children.Add(windowTitle);
+        var invoiceNumberText = new TextBlock { FontSize = 22, FontWeight = FontWeight.SemiBold };
+        invoiceNumberText.Bind(TextBlock.TextProperty, new ReflectionBinding("InvoiceNumber"));
+        panel.Children.Add(invoiceNumberText);
 
         header.Child = panel;
         return header;

@@ -10,15 +10,15 @@ public partial class ErrorWindow
     {
         InitializeComponent();
     }
-    public ErrorWindow(string message, string errorInfoTextBlock = "") : this()
+    public ErrorWindow(string message, string errorInfo = "") : this()
     {
         if (MessageTextBlock != null)
             MessageTextBlock.Text = message;
 
         if (ErrorInfoTextBlock != null)
         {
-            ErrorInfoTextBlock.Text = errorInfoTextBlock.Length > 150
-                ? errorInfoTextBlock.Substring(0, 150) + "..." : errorInfoTextBlock;
+            ErrorInfoTextBlock.Text = errorInfo.Length > 150
+                ? errorInfo.Substring(0, 150) + "..." : errorInfo;
         }
     }
     private void Button_Click(object? sender, RoutedEventArgs e)

@@ -154,7 +154,7 @@ public partial class SendInvoiceViewModel : ObservableObject
             });
             var (nip, auth) = ResolveCredentials();
 
-            var sendTask = _invoice is not null
+            var sendResult = _invoice is not null
                 ? await _ksefLibrary.SendInvoice(
                     nip,
                     auth,
@@ -168,13 +168,13 @@ public partial class SendInvoiceViewModel : ObservableObject
                     progress,
                     _sendCts.Token);
 
-            if (sendTask.IsSuccess)
+            if (sendResult.IsSuccess)
             {
                 Console.WriteLine(
-                    $"Faktura została przyjęta. Numer KSeF: {sendTask.KsefInvoiceNumber}, {_draft?.Payment.Paid}");
+                    $"Faktura została przyjęta. Numer KSeF: {sendResult.KsefInvoiceNumber}, {_draft?.Payment.Paid}");
                 // The paid flag is stored only for invoices that came from a draft.
                 if (_draft is not null)
-                    _invoiceInfoService.SetPaid(sendTask.KsefInvoiceNumber, _draft?.Payment.Paid == true);
+                    _invoiceInfoService.SetPaid(sendResult.KsefInvoiceNumber, _draft?.Payment.Paid == true);
                 WeakReferenceMessenger.Default.Send(new RefreshDataMessage());
                 ErrorMessage = string.Empty;
                 if (HasNextInvoice)
@@ -184,7 +184,7 @@ public partial class SendInvoiceViewModel : ObservableObject
             }
             else
             {
-                ErrorMessage = sendTask.message ?? "Nieznany błąd.";
+                ErrorMessage = sendResult.message ?? "Nieznany błąd.";
                 // A failure already reported through progress, such as a rejection, keeps its more
                 // specific status.
                 if (!IsFailed)
