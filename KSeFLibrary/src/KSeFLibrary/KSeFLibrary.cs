@@ -83,7 +83,7 @@ public class KSeFLibrary
         // carrying the service status.
         if (invoice.Status.Code == 200)
         {
-            return InvoiceResultStatus.Success(data.sessionRefenceNumber, invoice.KsefNumber, invoice.InvoiceHash,
+            return InvoiceResultStatus.Success(data.sessionReferenceNumber, invoice.KsefNumber, invoice.InvoiceHash,
                 invoice.Status);
         }
 
@@ -122,8 +122,7 @@ public class KSeFLibrary
     {
         _logger.LogDebug("Retrived: {Nip}, {AuthMethod}", nip, credentials.authMethod);
 
-        var result = await _service.SendInvoice(credentials, invoiceContent, progress, cancellationToken);
-        return result;
+        return await _service.SendInvoice(credentials, invoiceContent, progress, cancellationToken);
     }
 
     /// <summary>
@@ -213,7 +212,7 @@ public class KSeFLibrary
             return null;
         }
 
-        _logger.LogInformation($"KSeF certificate for NIP {{Nip}} changed, loading {{Thumbprint}} from certificate store", nip, thumbprint);
+        _logger.LogInformation("KSeF certificate for NIP {Nip} changed, loading {Thumbprint} from certificate store", nip, thumbprint);
         return new CredentialsData
         {
             Nip = nip,
@@ -351,7 +350,7 @@ public class KSeFLibrary
         // and text in other encodings is converted.
         var invoiceContent = File.ReadAllText(pathToInvoiceXml, Encoding.UTF8);
 
-        using var ing = new MemoryStream(Encoding.UTF8.GetBytes(invoiceContent));
-        return ing.ToArray();
+        using var stream = new MemoryStream(Encoding.UTF8.GetBytes(invoiceContent));
+        return stream.ToArray();
     }
 }

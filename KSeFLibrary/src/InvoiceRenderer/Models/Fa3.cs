@@ -145,7 +145,7 @@ public class Invoice
     private XElement BuildAnnotations()
     {
         // P_18 is 1 as soon as any line has the Odwrotne rate type, otherwise 2.
-        var reverseCharge = System.Linq.Enumerable.Any(Body.Lines, line => line.VatRate.Type == VatRateType.Odwrotne);
+        var reverseCharge = Body.Lines.Any(line => line.VatRate.Type == VatRateType.Odwrotne);
 
         // Apart from P_18 and P_18A, every annotation is written with a fixed value, whatever the
         // invoice data.

@@ -367,7 +367,7 @@ public class KSeFService
                         continue;
                     }
 
-                    var invoice = await sessionContainsInvoice(session.ReferenceNumber, invoiceNo, accessToken);
+                    var invoice = await FindInvoiceInSession(session.ReferenceNumber, invoiceNo, accessToken);
                     if (invoice is not null)
                     {
                         // The first session containing the number is returned, so a number sent in
@@ -384,7 +384,7 @@ public class KSeFService
         return null;
     }
 
-    private async Task<SessionInvoice?> sessionContainsInvoice(string sessionReferenceNumber, string invoiceNo, string accessToken)
+    private async Task<SessionInvoice?> FindInvoiceInSession(string sessionReferenceNumber, string invoiceNo, string accessToken)
     {
         string? continuationToken = null;
         
@@ -395,7 +395,7 @@ public class KSeFService
             var sessionInvoices = await _kSeFClient.GetSessionInvoicesAsync(
         sessionReferenceNumber,
         accessToken,
-        pageSize: SleepTime,
+        pageSize: 1000,
         continuationToken: continuationToken);
 
             foreach (var invoice in sessionInvoices.Invoices ?? [])

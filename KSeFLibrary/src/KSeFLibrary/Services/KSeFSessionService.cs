@@ -106,7 +106,7 @@ namespace KSeFLibrary.Services
         protected bool TryGetValidItem(string nip, out KSeFSession session)
         {
             session = new KSeFSession();
-            if (_items.TryGetValue(nip, out var s) && s.IsValid() == true)
+            if (_items.TryGetValue(nip, out var s) && s.IsValid())
             {
                 session = s;
                 return true;

@@ -71,7 +71,7 @@ namespace KSeFLibrary.Services
         async Task<SignatureResponse> GetCertificateSignature(AuthenticationChallengeResponse challengeResponse, CredentialsData credentials)
         {
             // Guards direct calls that bypass the switch in GetSignature.
-            if (!(credentials.authMethod == AuthMethod.Certificate))
+            if (credentials.authMethod != AuthMethod.Certificate)
                 throw new InvalidOperationException("XAdES authentication requires certificate credentials.");
 
             var authTokenRequest = AuthTokenRequestBuilder.Create()

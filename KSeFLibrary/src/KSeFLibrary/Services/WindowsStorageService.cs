@@ -21,8 +21,8 @@ namespace KSeFLibrary.Services
         public void Save<T>(string filename, T data)
         {
             var path = Path.Combine(_basePath, filename);
-            var jsonBytes = JsonSerializer.Serialize<T>(data);
-            var dataToEncrypt = System.Text.Encoding.UTF8.GetBytes(jsonBytes);
+            var json = JsonSerializer.Serialize<T>(data);
+            var dataToEncrypt = System.Text.Encoding.UTF8.GetBytes(json);
 
             // CurrentUser scope plus the fixed entropy are both needed again to unprotect;
             // changing either makes existing cache files unreadable.

@@ -30,7 +30,7 @@ namespace Pridedor.Rendering.Models.InvoiceModel
         {
             if (Payment == null)
             {
-                return (null);
+                return null;
             }
 
             // Payment elements are appended in a fixed order: paid or partial flag, due date,
