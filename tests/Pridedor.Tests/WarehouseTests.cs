@@ -96,6 +96,8 @@ public class WarehouseTests
     public void SellerDataIsSavedIntoTheSettingsFile()
     {
         using var provider = Start();
+        var credentials = provider.GetRequiredService<CredentialService>();
+        credentials.SaveCredentials("5261040828", "token-h8", null);
         var seller = provider.GetRequiredService<SellerDataViewModel>();
         Assert.Equal("Stara Firma", seller.Name);
         var closed = false;
@@ -111,5 +113,11 @@ public class WarehouseTests
             (stored.primaryInfo.NIP, stored.primaryInfo.Name, stored.primaryInfo.CountryCode, stored.primaryInfo.AddressLine, stored.primaryInfo.Email));
         Assert.Equal(("Bank", "PL61109010140000071219812874", "TESTPLPW"),
             (stored.BankAccount.BankName, stored.BankAccount.AccountNumber, stored.BankAccount.Swift));
+
+        // The NIP changed in the settings: saving again stores the signed-in NIP, not the stored one.
+        credentials.SaveCredentials("5251234560", "token-h8", null);
+        provider.GetRequiredService<SellerDataViewModel>().SaveCommand.Execute(null);
+        stored = new ConfigurationBuilder().AddJsonFile(path).Build().GetSection("AppConfig").Get<AppConfig>()!.Seller!;
+        Assert.Equal(("5251234560", "Nowa Firma sp. z o.o."), (stored.primaryInfo.NIP, stored.primaryInfo.Name));
     }
 }

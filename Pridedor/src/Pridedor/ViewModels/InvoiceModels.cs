@@ -104,7 +104,7 @@ public partial class SellerDataViewModel : ObservableObject
         var currentNip = !string.IsNullOrWhiteSpace(existingSeller?.primaryInfo?.NIP)
             ? existingSeller?.primaryInfo?.NIP
             : credentialService.Nip ?? string.Empty;
-        _nip = currentNip!;
+        _nip = !string.IsNullOrWhiteSpace(credentialService.Nip) ? credentialService.Nip : currentNip!;
 
         // With no stored primary info the registry lookup runs; bank fields then stay null until
         // the user fills them in.
@@ -157,7 +157,8 @@ public partial class SellerDataViewModel : ObservableObject
     private void Save()
     {
         // Replaces the whole seller record on a copy of the config. Every text field is trimmed
-        // and null becomes an empty string; NIP is the one the window was opened with.
+        // and null becomes an empty string; NIP is the signed-in one where there is one, else the
+        // one the window was opened with.
         _configService.Config = _configService.Config with
         {
             Seller = new()
